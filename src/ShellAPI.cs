@@ -186,7 +186,7 @@ namespace MelbeMex.Transport.PC.Shell.API
         {
             // Converts the runtime's result into the shell's own type. A null FailedMessage from
             // the runtime makes the result successful.
-            LoginResult shellResult = new LoginResult(result.FailedMessage, result.User.UserName, result.Status);
+            LoginResult shellResult = new LoginResult(result.FailedMessage, result.User.UserName, (LoginStatus)result.Status);
             FireOnLoginStatusChanged(shellResult);
         }
 
