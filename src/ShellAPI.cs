@@ -145,10 +145,10 @@ namespace MelbeMex.Transport.PC.Shell.API
             #region Initialising COM Port B1 service
             // If port B1 cannot be obtained, no serial events are raised and SerialComB1TxBytes
             // throws InvalidOperationException.
-            ICOMPortsService _comService = ServicesList.Instance["COMPorts"] as ICOMPortsService;
-            if (_comService != null)
+            ICOMPortsService comService = ServicesList.Instance["COMPorts"] as ICOMPortsService;
+            if (comService != null)
 			{
-                _comB1 = _comService.GetComPort("COMB1");
+                _comB1 = comService.GetComPort("COMB1");
                 if (_comB1 != null)
                 {
                     _comB1.ErrorHandler += comB1_ErrorHandler;
@@ -312,23 +312,23 @@ namespace MelbeMex.Transport.PC.Shell.API
 
             // Every node looked up here must exist in the embedded config. A missing path returns
             // null and the following line throws NullReferenceException.
-            System.Xml.XmlNode ncsRxEndpointNode = doc.SelectSingleNode("/configurations/configuration[@platform='M7R']" +
+            System.Xml.XmlNode necRxEndpointNode = doc.SelectSingleNode("/configurations/configuration[@platform='M7R']" +
                     "/section[@key='Services']" +
                     "/section[@key='NEC']" +
                     "/section[@key='NECComs']" +
                     "/add[@key='RxIPEndpoint']");
 
             // The runtime receives on this PC at port 11100.
-            ncsRxEndpointNode.Attributes["value"].Value = localIP + ":11100";
+            necRxEndpointNode.Attributes["value"].Value = localIP + ":11100";
 
-            System.Xml.XmlNode ncsTxEndpointNode = doc.SelectSingleNode("/configurations/configuration[@platform='M7R']" +
+            System.Xml.XmlNode necTxEndpointNode = doc.SelectSingleNode("/configurations/configuration[@platform='M7R']" +
                    "/section[@key='Services']" +
                    "/section[@key='NEC']" +
                    "/section[@key='NECComs']" +
                    "/add[@key='TxIPEndpoint']");
 
             // For a device at a.b.c.d, the value becomes "a.b.c.d:11000".
-            ncsTxEndpointNode.Attributes["value"].Value = ipAddress.ToString() + ":11000";
+            necTxEndpointNode.Attributes["value"].Value = ipAddress.ToString() + ":11000";
 
             System.Xml.XmlNode gpsTargetIPNode = doc.SelectSingleNode("/configurations/configuration[@platform='M7R']" +
                    "/section[@key='Services']" +
@@ -339,13 +339,13 @@ namespace MelbeMex.Transport.PC.Shell.API
             // The GPS target takes a bare address with no port.
             gpsTargetIPNode.Attributes["value"].Value = ipAddress.ToString();
 
-            System.Xml.XmlNode m16GpsTargetIPNode = doc.SelectSingleNode("/configurations/configuration[@platform='M7R']" +
+            System.Xml.XmlNode m16TxEndpointNode = doc.SelectSingleNode("/configurations/configuration[@platform='M7R']" +
                    "/section[@key='Services']" +
                    "/section[@key='M16']" +
                    "/add[@key='TxIPEndpoint']");
 
             // The M16 endpoint uses port 11002 on the device.
-            m16GpsTargetIPNode.Attributes["value"].Value = ipAddress.ToString() + ":11002";
+            m16TxEndpointNode.Attributes["value"].Value = ipAddress.ToString() + ":11002";
 
             doc.Save(configStream);
             // Rewind so the caller reads the saved XML from the start.
