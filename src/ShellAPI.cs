@@ -83,11 +83,9 @@ namespace MelbeMex.Transport.PC.Shell.API
                 throw new ArgumentNullException("ipAddress");
             }
 
-            System.Reflection.Assembly _assembly = System.Reflection.Assembly.GetExecutingAssembly();
-
             // The resource name must match the embedded config's namespace and file name. If the
             // resource is missing, the stream is null and loading the XML fails.
-            using (System.IO.Stream stream = _assembly.GetManifestResourceStream("MelbeMex.Transport.PC.Shell.API.TransportShell.config"))
+            using (System.IO.Stream stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("MelbeMex.Transport.PC.Shell.API.TransportShell.config"))
             {
                 using (System.IO.Stream configStream = setIPAddresses(ipAddress, stream))
                 {
@@ -186,8 +184,7 @@ namespace MelbeMex.Transport.PC.Shell.API
         {
             // Converts the runtime's result into the shell's own type. A null FailedMessage from
             // the runtime makes the result successful.
-            LoginResult shellResult = new LoginResult(result.FailedMessage, result.User.UserName, (LoginStatus)result.Status);
-            FireOnLoginStatusChanged(shellResult);
+            FireOnLoginStatusChanged(new LoginResult(result.FailedMessage, result.User.UserName, (LoginStatus)result.Status));
         }
 
         void comB1_RxHandler(ISerialIO sender, byte[] data)
